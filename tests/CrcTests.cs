@@ -3,7 +3,7 @@
  */
 using Xunit;
 
-namespace Modbus.Tests
+namespace ModbusTests
 {
     public class CrcTests
     {
@@ -12,7 +12,7 @@ namespace Modbus.Tests
         {
             // Read holding registers 0x006B, 3 registers, from slave 0x11: CRC 0x8776, low byte first
             byte[] frame = { 0x11, 0x03, 0x00, 0x6B, 0x00, 0x03, 0x76, 0x87 };
-            Modbus mb = new Modbus();
+            Modbus.Modbus mb = new Modbus.Modbus();
             Assert.True(mb.checkResponse(frame, (uint)frame.Length));
             frame[3] ^= 0x01;
             Assert.False(mb.checkResponse(frame, (uint)frame.Length));
