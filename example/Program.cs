@@ -5,7 +5,9 @@
  * PORT is a serial port, "host:port" (Modbus address 1) or "BLE" (then MAC, in hex).
  */
 using System;
+using IrisTransport;
 using Modbus;
+using Modbus.MemoryMap;
 using Modbus.ModbusClientNS;
 
 namespace Example
@@ -68,6 +70,14 @@ namespace Example
                 return 1;
             }
             Console.WriteLine("Registers 256..259: " + BitConverter.ToString(buf));
+            if (dev == null)
+            {
+                // CheckDevice reads only the model: the rest comes over the bound link
+                MMBaseDevice map = client.GetMemMap();
+                ITransport link = map.modbusTransport.SerialPortActive;
+                Console.WriteLine("Serial number: " + Modbus.Utility.Convert.GetDWord(buf, 2));
+                Console.WriteLine("Fast settings (setpoint block): " + string.Join(", ", map.GetFastSettings(ref link, (uint)addrMb)));
+            }
             client.GetMemMap().modbusTransport.Disconnect();
             return 0;
         }
