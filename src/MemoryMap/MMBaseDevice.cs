@@ -39,7 +39,7 @@ namespace Modbus.MemoryMap
             mbBaseAddr = 0;
             foreach (ushort baseAddr in BaseAddrs)
             {
-                Modbus mb = new Modbus(transport, addrMb) { MmBaseAddr = baseAddr };
+                Modbus mb = new Modbus { MmBaseAddr = baseAddr };
                 byte[] buf = mb.SendRequestToPort(ref transport, addrMb, MB_Functions.MB_READ_HOLDING_REGISTERS, IdRegister, 1);
                 // Ответ-исключение (3 байта) кодом не считается
                 if (buf == null || buf.Length != 2)
