@@ -261,7 +261,7 @@ namespace Modbus
                 }
                 if (mB_Functions == MB_Functions.MB_WRITE_SINGLE_REGISTER)
                 {
-                    MbCount = 7;
+                    MbCount = 8;
                 }
                 MbFuncReq = mB_Functions;
                 AddrMMReq = addrMM;
@@ -460,7 +460,7 @@ namespace Modbus
                                         byte[] Addr = Utility.Convert.GetByte(Chunk);
                                         Buffer.BlockCopy(Addr, 0, bufCont, 0, Addr.Length);
                                         bufCont[4] = (byte)((str_size - Chunk < 210) ? (str_size - Chunk) : 210);
-                                        byte[] bufIn1 = SendRequestToPort_fun65WithOutMutex(ref SerialPortActive_, AddrMb, MB_Functions.MB_USER_FUNCTION_65, 0xF1, 5, bufCont);
+                                        byte[] bufIn1 = SendRequestToPort_fun65WithOutMutex(ref serial, addrMb, MB_Functions.MB_USER_FUNCTION_65, 0xF1, 5, bufCont);
                                         if (bufIn1 == null || bufIn1.Length <= 4)
                                         {
                                             return null;
@@ -470,7 +470,7 @@ namespace Modbus
                                         Buffer.BlockCopy(bufIn1, 4, bufIn2, 0, bufIn2.Length);
                                         ls.AddRange(bufIn2);
                                     }
-                                    SendRequestToPort_fun65WithOutMutex(ref SerialPortActive_, AddrMb, MB_Functions.MB_USER_FUNCTION_65, 0xF1, 0, null);
+                                    SendRequestToPort_fun65WithOutMutex(ref serial, addrMb, MB_Functions.MB_USER_FUNCTION_65, 0xF1, 0, null);
                                     return ls.ToArray();
                                 }
                             }
@@ -645,9 +645,14 @@ namespace Modbus
         private byte[] SendRequestToPort_fun65(ref ITransport serial, uint addrMb, MB_Functions mB_Functions, UInt16 addrMM, int count, byte[] val = null, int timeWaitResponse_ms = 1000, int CountTry = 3)
         {
             MutexIOMb_.WaitOne();
-            byte[] bufInResponse = SendRequestToPort_fun65WithOutMutex(ref serial, addrMb, mB_Functions, addrMM, count, val, timeWaitResponse_ms, CountTry);
-            MutexIOMb_.Set();
-            return bufInResponse;
+            try
+            {
+                return SendRequestToPort_fun65WithOutMutex(ref serial, addrMb, mB_Functions, addrMM, count, val, timeWaitResponse_ms, CountTry);
+            }
+            finally
+            {
+                MutexIOMb_.Set();
+            }
         }
 
         // addrMb<FUNC><addrMM><count>
@@ -794,6 +799,7 @@ namespace Modbus
                             {
                                 if (ex is ThreadAbortException)
                                 {
+                                    MutexIOMb_.Set();
                                     return null;
                                 }
                                 counterErr++;
@@ -813,6 +819,7 @@ namespace Modbus
                                 {
                                     if (ex is ThreadAbortException)
                                     {
+                                        MutexIOMb_.Set();
                                         return null;
                                     }
                                     counterErr++;
@@ -869,6 +876,7 @@ namespace Modbus
                                 {
                                     if (ex is ThreadAbortException)
                                     {
+                                        MutexIOMb_.Set();
                                         return null;
                                     }
                                     counterErr++;
@@ -878,20 +886,26 @@ namespace Modbus
                         else
                         {
                             
-                            uint bytesToRead = (uint)(serial.IsConnected() ? ((SerialTransport)serial).serialPort.BytesToRead : 0);
-                            bufIn = new byte[bytesToRead];
-
-                            var response_length = serial.IsConnected() ? serial.Read(bufIn, 0, (int)bytesToRead) : 0;
-                            if (is_log_enabled)
+                            try
                             {
-                                if (response_length > 0)
+                                uint bytesToRead = (uint)(serial.IsConnected() ? ((SerialTransport)serial).serialPort.BytesToRead : 0);
+                                bufIn = new byte[bytesToRead];
+
+                                var response_length = serial.IsConnected() ? serial.Read(bufIn, 0, (int)bytesToRead) : 0;
+                                if (is_log_enabled)
                                 {
-                                    Debug_WriteLine(serial.ToString() + " " + __FUNC__() + ": Rcv: " + BitConverter.ToString(bufIn, 0, response_length));
+                                    if (response_length > 0)
+                                    {
+                                        Debug_WriteLine(serial.ToString() + " " + __FUNC__() + ": Rcv: " + BitConverter.ToString(bufIn, 0, response_length));
+                                    }
+                                    else
+                                    {
+                                        Debug_WriteLine(serial.ToString() + " " + __FUNC__() + ": Rcv: TIMEOUT");
+                                    }
                                 }
-                                else
-                                {
-                                    Debug_WriteLine(serial.ToString() + " " + __FUNC__() + ": Rcv: TIMEOUT");
-                                }
+                            }
+                            catch (Exception ex)
+                            {
                             }
 
                             counterErr++;
@@ -995,6 +1009,7 @@ namespace Modbus
                     {
                         if (ex is ThreadAbortException)
                         {
+                            MutexIOMb_.Set();
                             return null;
                         }
                         counterErr++;
@@ -1020,7 +1035,11 @@ namespace Modbus
                     }
                     if (response_length > 2 && (bufIn[1] & 0x80) > 0)
                     {
-                        AllBufIn = new byte[3] { 0xFF, 0xFF, 0x80 };
+                        // Признак исключения - только когда повторов больше нет, иначе прочитанные части сохраняются
+                        if (iTry == CountTry - 1)
+                        {
+                            AllBufIn = new byte[3] { 0xFF, 0xFF, 0x80 };
+                        }
                         continue;
                     }
                     if (mB_Functions == MB_Functions.MB_USER_FUNCTION_65 || MbCount <= response_length)
@@ -1038,7 +1057,7 @@ namespace Modbus
                         }
                         SuccRead = true;
                         counterSucc++;
-                        if (AllBufIn == null)
+                        if (AllBufIn == null || AllBufIn.Length != count * 2)
                         {
                             AllBufIn = new byte[count * 2];
                         }
@@ -1147,7 +1166,7 @@ namespace Modbus
                             byte[] Addr = Utility.Convert.GetByte(Chunk);
                             Buffer.BlockCopy(Addr, 0, bufCont, 0, Addr.Length);
                             bufCont[4] = (byte)((str_size - Chunk < 210) ? (str_size - Chunk) : 210);
-                            byte[] bufIn1 = SendRequestToPort_fun65WithOutMutex(ref SerialPortActive_, AddrMb, MB_Functions.MB_USER_FUNCTION_65, 0xF1, 5, bufCont);
+                            byte[] bufIn1 = SendRequestToPort_fun65WithOutMutex(ref serial, addrMb, MB_Functions.MB_USER_FUNCTION_65, 0xF1, 5, bufCont);
                             if (bufIn1 == null || bufIn1.Length <= 4)
                             {
                                 return null;
@@ -1157,7 +1176,7 @@ namespace Modbus
                             Buffer.BlockCopy(bufIn1, 4, bufIn2, 0, bufIn2.Length);
                             ls.AddRange(bufIn2);
                         }
-                        SendRequestToPort_fun65WithOutMutex(ref SerialPortActive_, AddrMb, MB_Functions.MB_USER_FUNCTION_65, 0xF1, 0, null);
+                        SendRequestToPort_fun65WithOutMutex(ref serial, addrMb, MB_Functions.MB_USER_FUNCTION_65, 0xF1, 0, null);
                         return ls.ToArray();
                     }
                     else
@@ -1342,13 +1361,11 @@ namespace Modbus
                 timeWaitResponse_ms += 1500;
                 iTryCount += 1;
             }
-            timeWaitResponse_ms += AdditionalTimeoutMs;
             return SendRequestToPort(ref SerialPortActive_, mbAddr, mB_Functions, addrMM, count, val, timeWaitResponse_ms, iTryCount);
         }
 
         public byte[] SendRequest2(MB_Functions mB_Functions, UInt16 addrMM, int count, UInt16[] val = null, int timeWaitResponse_ms = 500, int countTry = 2)
         {
-            timeWaitResponse_ms += AdditionalTimeoutMs;
             return SendRequestToPort(ref SerialPortActive_, AddrMb_, mB_Functions, addrMM, count, val, timeWaitResponse_ms, countTry);
         }
 

@@ -5,6 +5,9 @@
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using IrisTransport;
 using Modbus;
 using Modbus.ModbusClientNS;
@@ -51,6 +54,19 @@ namespace ModbusTests
             Assert.Equal(new byte[] { 0xFF, 0xFF, 0x80 }, mb.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, 65500, 100));
         }
 
+        // Ответ «занят» на первый запрос или на вторую часть чтения: повтор даёт все данные
+        [Theory]
+        [InlineData(1, 4)]
+        [InlineData(2, 200)]
+        public void BusyReplyOverBleIsAskedAgain(int busyAt, int count)
+        {
+            ushort[] vals = Enumerable.Range(0, count).Select(i => (ushort)(i + 1)).ToArray();
+            using Instrument dev = new Instrument("--addr", "1", "--busy", busyAt.ToString(), "--reg", "1000=" + string.Join(",", vals));
+            Modbus.Modbus mb = Bind(dev, "ble");
+            byte[] all = mb.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, 1000, count);
+            Assert.Equal(vals, Enumerable.Range(0, count).Select(i => Modbus.Utility.Convert.GetWord(all, i * 2)));
+        }
+
         [Theory]
         [InlineData("serial", 100, 0)]
         [InlineData("serial", 600, 249)]
@@ -62,12 +78,40 @@ namespace ModbusTests
             string file = Path.GetTempFileName();
             File.WriteAllBytes(file, text);
             using Instrument dev = Instrument.Model(0x1A, "--text", file);
-            Modbus.Modbus mb = Bind(dev, link);
+            // Через 248/249 движок привязан к адресу, на который прибор не отвечает
+            Modbus.Modbus mb = Bind(dev, link, serviceAddr == 0 ? 1 : 7);
             byte[] got = serviceAddr == 248 ? mb.SendRequestAddr248_fun65(MB_Functions.MB_USER_FUNCTION_65, 0x10, 0)
                 : serviceAddr == 249 ? mb.SendRequestAddr249_fun65(MB_Functions.MB_USER_FUNCTION_65, 0x10, 0)
                 : mb.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, 0x10, 0);
             File.Delete(file);
             Assert.Equal(text, got);
+        }
+
+        // Порт закрыт во время запроса функции 65, затем и сокет сброшен во время чтения: канал не остаётся занятым
+        [Fact]
+        public void LinkLostDuringARequestLeavesTheEngineFree()
+        {
+            using Instrument dev = Instrument.Model(0x1A);
+            Modbus.Modbus mb = Bind(dev, "serial", 7);
+            Thread closer = new Thread(() => { Thread.Sleep(300); mb.Disconnect(); });
+            closer.Start();
+            Record.Exception(() => mb.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, 0x10, 0));
+            closer.Join();
+            mb.GetSetialPort().Open();
+            Assert.Equal(new byte[] { 0, 0x1A }, mb.SendRequestAddr(1, MB_Functions.MB_READ_HOLDING_REGISTERS, 256, 1));
+
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            ITransport tcp = new TcpTransport("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            Assert.True(tcp.Connect());
+            Socket peer = listener.AcceptSocket();
+            new Thread(() => { peer.Receive(new byte[256]); peer.LingerState = new LingerOption(true, 0); peer.Close(); }).Start();
+            mb.SetSerial(tcp, 1);
+            Assert.Null(mb.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, 256, 1));
+            listener.Stop();
+            mb.SetSerial(new TcpTransport("127.0.0.1", dev.TcpPort), 1);
+            mb.SerialPortActive.Connect();
+            Assert.Equal(new byte[] { 0, 0x1A }, mb.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, 256, 1));
         }
 
         [Fact]

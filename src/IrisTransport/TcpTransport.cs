@@ -1,6 +1,7 @@
 /*
  * Modbus TCP link over a TcpClient to host:port. Read waits until count bytes have come or the
- * read timeout has passed, and returns how many came.
+ * read timeout has passed, and returns how many came; a reset link closes, as the engine expects
+ * Read not to throw.
  */
 using System;
 using System.Diagnostics;
@@ -86,14 +87,22 @@ namespace IrisTransport
             return got;
         }
 
-        // Одно чтение из сокета: ждёт данные не дольше timeoutMs; 0 - таймаут или соединение закрыто
+        // Одно чтение из сокета: ждёт данные не дольше timeoutMs; 0 - таймаут, соединение закрыто или сброшено
         protected int ReadFor(byte[] buf, int offset, int count, int timeoutMs)
         {
             if (client == null || timeoutMs <= 0 || !client.Client.Poll(timeoutMs * 1000, SelectMode.SelectRead))
             {
                 return 0;
             }
-            int n = client.Client.Receive(buf, offset, count, SocketFlags.None);
+            int n;
+            try
+            {
+                n = client.Client.Receive(buf, offset, count, SocketFlags.None);
+            }
+            catch (SocketException)
+            {
+                n = 0;
+            }
             if (n == 0)
             {
                 Disconnect();

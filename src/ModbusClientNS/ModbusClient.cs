@@ -80,6 +80,7 @@ namespace Modbus.ModbusClientNS
 
         public void Dispose()
         {
+            DiscardKeptBle();
         }
 
         // Список поддерживаемых объектов приборов, которыми умеет взаимодействовать библиотека

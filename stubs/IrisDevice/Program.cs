@@ -4,6 +4,7 @@
  *   --addr N             its Modbus address; it answers it and the service addresses 248 and 249
  *   --reg ADDR=v1,v2,... loads registers from ADDR on (repeatable; values decimal or 0x hex)
  *   --text FILE          the bytes that user function 65 returns
+ *   --busy K             its K-th request gets exception 6 (busy), as during a long operation
  *   --serial PATH        Modbus RTU with CRC on a serial line (one end of a socat pty pair)
  *   --tcp PORT           Modbus TCP on 127.0.0.1
  *   --ble PORT           RTU frames over TCP on 127.0.0.1, carried by stubs/BleTransport.cs
@@ -33,6 +34,8 @@ namespace IrisDevice
         private static readonly object sync = new object();
         private static byte addrMb = 1;
         private static byte[] text = new byte[0];
+        private static int busyAt;
+        private static int requests;
 
         public static void Main(string[] args)
         {
@@ -45,6 +48,7 @@ namespace IrisDevice
                     case "--addr": addrMb = byte.Parse(val); break;
                     case "--reg": LoadRegs(val); break;
                     case "--text": text = File.ReadAllBytes(val); break;
+                    case "--busy": busyAt = int.Parse(val); break;
                     case "--serial": links.Add(OpenSerial(val)); break;
                     case "--tcp": links.Add(Listen(int.Parse(val), ServeTcp)); break;
                     case "--ble": links.Add(Listen(int.Parse(val), ServeRtu)); break;
@@ -194,6 +198,10 @@ namespace IrisDevice
             }
             lock (sync)
             {
+                if (++requests == busyAt)
+                {
+                    return Error(req, 6);
+                }
                 try
                 {
                     switch (req[1])
