@@ -518,8 +518,7 @@ namespace Modbus
             bool bSuccRead = false;
             for (int iTry = 0; (iTry < CountTry) && (!bSuccRead); iTry++)
             {
-                int tcpTransactionId;
-                tcpTransactionId = ++MbTcpTransactionId;
+                int tcpTransactionId = ++MbTcpTransactionId;
                 bufMbTcpPacket[0] = (byte)(tcpTransactionId >> 8);
                 bufMbTcpPacket[1] = (byte)tcpTransactionId;
 
@@ -1240,8 +1239,7 @@ namespace Modbus
                 Array.Copy(bufOut, 0, bufMbTcpPacket, MB_TCP_HEADER_LEN, lenMbTcpData);
 
                 // Construct MB TCP Packet
-                int tcpTransactionId;
-                tcpTransactionId = ++MbTcpTransactionId;
+                int tcpTransactionId = ++MbTcpTransactionId;
                 bufMbTcpPacket[0] = (byte)(tcpTransactionId >> 8);
                 bufMbTcpPacket[1] = (byte)tcpTransactionId;
                 bufMbTcpPacket[2] = 0;
@@ -1402,8 +1400,8 @@ namespace Modbus
             {
                 return false;
             }
-            UInt16 crc16f = Crc.crc16(buf, count - 2);
-            UInt16 crc16r = (UInt16)((((UInt16)buf[count - 1]) << 8) | ((UInt16)buf[count - 2]));
+            UInt16 crc16f = Crc.crc16(buf, count - CRC16_LEN);
+            UInt16 crc16r = (UInt16)((buf[count - 1] << 8) | buf[count - 2]);
             bool crc16 = (crc16f == crc16r);
             if (is_log_enabled)
             {
