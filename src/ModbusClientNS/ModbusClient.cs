@@ -429,7 +429,7 @@ namespace Modbus.ModbusClientNS
                     if (porttrans.IsConnected())
                     {
                         Modbus.Debug_WriteLine(porttrans.ToString() + " Disconnect");
-                        porttrans?.Disconnect();
+                        porttrans.Disconnect();
                     }
                 }
                 catch (Exception e)
@@ -602,7 +602,7 @@ namespace Modbus.ModbusClientNS
                 {
                     if (SerialTransport.IsConnected() == true)
                     {
-                        SerialTransport?.Disconnect();
+                        SerialTransport.Disconnect();
                         Modbus.Debug_WriteLine(SerialTransport.ToString() + " Close");
                     }
                 }
@@ -653,7 +653,7 @@ namespace Modbus.ModbusClientNS
                             // address set above remain.
                             if (buf == null) { return null; }
 
-                            ret = new DevData(DeviceId.IRIS) { };
+                            ret = new DevData(DeviceId.IRIS);
                             ret.Id = (uint)id;
                             ret.Name = "ИРИС-МИ";
                             ret.Baudrate = baudrate;
@@ -686,7 +686,7 @@ namespace Modbus.ModbusClientNS
 
                             if (buf == null) { return null; }
 
-                            ret = new DevData(DeviceId.IRIS_NINJA) { };
+                            ret = new DevData(DeviceId.IRIS_NINJA);
                             ret.Id = (uint)id;
                             ret.Name = "ИРИС-О";
                             ret.Baudrate = baudrate;
@@ -717,7 +717,7 @@ namespace Modbus.ModbusClientNS
 
                             if (buf == null) { return null; }
 
-                            ret = new DevData(DeviceId.IRIS_DIN) { };
+                            ret = new DevData(DeviceId.IRIS_DIN);
                             ret.Id = (uint)id;
                             ret.Name = "ИРИС-DIN";
                             ret.Baudrate = baudrate;
@@ -746,7 +746,7 @@ namespace Modbus.ModbusClientNS
 
                             if (buf == null) { return null; }
 
-                            ret = new DevData(DeviceId.IRIS_120) { };
+                            ret = new DevData(DeviceId.IRIS_120);
                             ret.Id = (uint)id;
                             ret.Name = "ИРИС-120";
                             ret.Baudrate = baudrate;
@@ -774,7 +774,7 @@ namespace Modbus.ModbusClientNS
                             MB_Functions.MB_READ_HOLDING_REGISTERS, 256, 64, null, timeoutMs, 3);
 
                             if (buf == null) { return null; }
-                            ret = new DevData(DeviceId.IRIS_BASE) { };
+                            ret = new DevData(DeviceId.IRIS_BASE);
                             ret.Id = (uint)id;
                             ret.Name = "ИРИС-96";
                             ret.Baudrate = baudrate;
@@ -800,7 +800,7 @@ namespace Modbus.ModbusClientNS
 
                             if (buf == null) { return null; }
 
-                            ret = new DevData(DeviceId.IRIS_O2) { };
+                            ret = new DevData(DeviceId.IRIS_O2);
                             ret.Id = (uint)id;
                             ret.Name = "ИРИС-О2";
                             ret.Baudrate = baudrate;
@@ -827,7 +827,7 @@ namespace Modbus.ModbusClientNS
 							MB_Functions.MB_READ_HOLDING_REGISTERS, 256, 64, null, timeoutMs, 3);
 
 							if (buf == null) { return null; }
-							ret = new DevData(DeviceId.IRIS_SOPT) { };
+							ret = new DevData(DeviceId.IRIS_SOPT);
 							ret.Id = (uint)id;
 							ret.Name = "ИРИС-СОПТ";
 							ret.Baudrate = baudrate;
