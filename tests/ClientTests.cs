@@ -1,5 +1,5 @@
 /*
- * ModbusClient's jobs against the instrument stand-in: identification, reading DevData on a
+ * What ModbusClient does, against the instrument stand-in: identification, reading DevData on a
  * serial line, over TCP and BLE, binding the working link, the register maps and the port scan.
  */
 using System.Collections.Generic;
