@@ -112,8 +112,7 @@ namespace IrisDevice
                 for (int start = 0; start + 4 <= all.Length; start++)
                 {
                     int len = all.Length - start;
-                    byte[] frame = new byte[len];
-                    Array.Copy(all, start, frame, 0, len);
+                    byte[] frame = Slice(all, start, len);
                     if (Crc.crc16(frame, (uint)len) != 0)
                     {
                         continue;
